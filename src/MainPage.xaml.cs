@@ -130,6 +130,9 @@ namespace ConfigBackupRestore
                 req.ContentType = "application/x-www-form-urlencoded; charset=utf-8";
                 Debug.WriteLine("after  Request 3 ");
                 req.Method = "POST";
+                // The whole reply is buffered, as the plug-in's browser stack did, so that the single
+                // Read in the response callback gets all of it.
+                req.AllowReadStreamBuffering = true;
                 Debug.WriteLine("after  Request 4 ");
                 IAsyncResult asyncResult = req.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), req);
                 Debug.WriteLine("after  Request 5 ");

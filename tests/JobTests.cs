@@ -95,7 +95,9 @@ public class JobTests : IDisposable
     [Fact]
     public void BackupSavesTheConfigurationWithoutLeadingZeros()
     {
-        byte[] configuration = { 7, 0, 9 };
+        byte[] configuration = new byte[30000];
+        configuration[0] = 7;
+        configuration[^1] = 9;
         File.WriteAllBytes(cameraFile, new byte[3].Concat(configuration).ToArray());
         MainPage page = Load();
         Click(page, "BackupBtn", Path.Combine(folder, "saved"));
