@@ -359,9 +359,8 @@ namespace ConfigBackupRestore
                 res_stream.Read(recvByte, 0, (int)response.ContentLength);
 
                 int ii = 0;
-                // Leading zero bytes are skipped before saving; a reply of only zeros runs past
-                // the end and lands in the catch below.
-                while (recvByte[ii] == 0)
+                // Leading zero bytes are skipped before saving; a reply of only zeros is left empty.
+                while (ii < recvByte.Length && recvByte[ii] == 0)
                     ii++;
 
                 byte[] tmpRecv = new byte[recvByte.Length - ii];

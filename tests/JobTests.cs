@@ -107,7 +107,7 @@ public class JobTests : IDisposable
         Assert.Equal(1, Count("Invoke: SetBackup()"));
         Assert.Equal(1, Count("Style: #ConfigBackupRestoreLayer width: 1280px"));
 
-        byte[][] tooShort = { new byte[] { 0, 0, 7 } };
+        byte[][] tooShort = { new byte[] { 0, 0, 7 }, new byte[] { 0, 0 } };
         for (int i = 0; i < tooShort.Length; i++)
         {
             File.WriteAllBytes(cameraFile, tooShort[i]);
