@@ -8,6 +8,8 @@ using ConfigBackupRestore;
 
 static class Program
 {
+    const string Actions = "actions: backup, restore, cancel, show, quit";
+
     static void Main(string[] args)
     {
         if (args.Length < 1)
@@ -17,15 +19,16 @@ static class Program
         }
         App app = Application.Load<App>(args[0], args.Length > 1 ? args[1] : "");
         var page = (FrameworkElement)app.RootVisual;
-        Console.WriteLine("actions: backup, restore, cancel, show, quit");
+        Console.WriteLine(Actions);
         string line;
         while ((line = Console.ReadLine()) != null)
         {
-            switch (line.Trim())
+            string action = line.Trim();
+            switch (action)
             {
                 case "backup":
                 case "restore":
-                    var button = (Button)page.FindName(line.Trim() == "backup" ? "BackupBtn" : "RestoreBtn");
+                    var button = (Button)page.FindName(action == "backup" ? "BackupBtn" : "RestoreBtn");
                     page.Dispatcher.Invoke(button.PerformClick);
                     break;
                 case "cancel":
@@ -40,7 +43,7 @@ static class Program
                 case "":
                     break;
                 default:
-                    Console.WriteLine("actions: backup, restore, cancel, show, quit");
+                    Console.WriteLine(Actions);
                     break;
             }
         }

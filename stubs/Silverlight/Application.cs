@@ -92,11 +92,11 @@ namespace System.Windows
                     names[attribute.Value] = target;
                     continue;
                 }
-                EventInfo handled = target.GetType().GetEvent(name);
-                if (handled != null)
+                EventInfo raised = target.GetType().GetEvent(name);
+                if (raised != null)
                 {
                     MethodInfo handler = component.GetType().GetMethod(attribute.Value, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    handled.AddEventHandler(target, Delegate.CreateDelegate(handled.EventHandlerType, component, handler));
+                    raised.AddEventHandler(target, Delegate.CreateDelegate(raised.EventHandlerType, component, handler));
                     continue;
                 }
                 PropertyInfo property = target.GetType().GetProperty(name);
