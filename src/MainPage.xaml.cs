@@ -175,10 +175,11 @@ namespace ConfigBackupRestore
 
                 _fs_restore = open_dialog.File.OpenRead();
                 // The whole file is read with a single Read call into a buffer sized from the file
-                // length.
+                // length, and the file is closed.
                 byte[] fs_byets = new byte[open_dialog.File.Length];
 
                 _fs_restore.Read(fs_byets, 0, fs_byets.Length);
+                _fs_restore.Close();
 
                 _restore_data = Convert.ToBase64String(fs_byets);
 
@@ -370,10 +371,14 @@ namespace ConfigBackupRestore
                 }
                 recvByte = tmpRecv;
 
-                // A payload of one byte or less after trimming counts as a CGI failure and shows
-                // the save-failure message instead of the generic one.
+                // A payload of one byte or less after trimming counts as a CGI failure: the response
+                // is closed and the save-failure message is shown instead of the generic one.
                 if (recvByte.Length <= 1)
+                {
+                    res_stream.Close();
+                    response.Close();
                     throw new Exception("CGIError");
+                }
 
                 // The save file is opened on the UI thread, because the response callback runs off
                 // the UI thread.
