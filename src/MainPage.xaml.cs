@@ -184,10 +184,12 @@ namespace ConfigBackupRestore
                 _restore_data = Convert.ToBase64String(fs_byets);
 
                 // Base64 grows data by 4/3, so the 50000-character limit allows roughly 37500
-                // bytes of file; larger files are refused before any request.
+                // bytes of file; larger files are refused before any request, and the page is told
+                // that the restore failed.
                 if (_restore_data.Length > 50000)
                 {
                     MessageBox.Show(Strings.WRONG_FILE);
+                    HtmlPage.Window.Invoke("OnRestoreFailure", "");
                     return;
                 }
 
@@ -212,8 +214,8 @@ namespace ConfigBackupRestore
 
         /// <summary>
         /// Runs on a worker thread and resends the restore request at 5 s and 10 s unless a
-        /// response arrived; after 15 s with no response it switches to the onvifconf fallback on
-        /// the UI thread.
+        /// response arrived or the request failed; after 15 s with no response it switches to the
+        /// onvifconf fallback on the UI thread.
         /// </summary>
         void RequestMonitor()
         {
@@ -221,7 +223,7 @@ namespace ConfigBackupRestore
             {
                 Thread.Sleep(5000);
 
-                // _isReqOK is set only by the response callback, and only for a restore.
+                // _isReqOK is set only by the response callback, once a restore is answered or fails.
                 if (_isReqOK)
                     return;
                 else
@@ -240,11 +242,17 @@ namespace ConfigBackupRestore
                 CGI_client.DownloadStringAsync(new Uri(_host + "/cgi-bin/onvifconf"));
                 CGI_client.DownloadStringCompleted +=(s1, e1) =>
                 {
+                    // A failed fallback request reports the failure at once.
+                    if (e1.Error != null)
+                    {
+                        MessageBox.Show(Strings.MESSAGEBOX_SENDREQUESTERROR);
+                        HtmlPage.Window.Invoke("OnRestoreFailure", "");
+                        return;
+                    }
 
-                    // Only the first six lines are checked; a reply with fewer than six lines
-                    // throws here.
+                    // At most the first six lines are checked.
                     String[] strList = e1.Result.Split('\n');
-                    for (int i = 0; i < 6; i++)
+                    for (int i = 0; i < 6 && i < strList.Length; i++)
                     {
                         System.Diagnostics.Debug.WriteLine(strList[i].ToString());
                         String[] splitedString = strList[i].Split(':');
@@ -400,6 +408,8 @@ namespace ConfigBackupRestore
             catch (Exception e)
             {
                 Debug.WriteLine("ERROR MSG in BeginResponseCallback() : " + e.ToString());
+                // A failed restore is over: the monitor resends it no more.
+                _isReqOK = true;
                 this.Dispatcher.BeginInvoke(() =>
                 {
                     String err_msg;
@@ -415,8 +425,12 @@ namespace ConfigBackupRestore
 
                     infoTxt.Text = err_msg;
                     MessageBox.Show(err_msg);
-                    // OnClickBackup is invoked on failure for both backup and restore.
-                    HtmlPage.Window.Invoke("OnClickBackup");
+                    // A failed restore is reported as the fallback reports it, a failed backup with
+                    // OnClickBackup.
+                    if (_isRestore)
+                        HtmlPage.Window.Invoke("OnRestoreFailure", "");
+                    else
+                        HtmlPage.Window.Invoke("OnClickBackup");
                 });
             }
         }

@@ -142,6 +142,7 @@ public class JobTests : IDisposable
         MainPage page = Load();
         Click(page, "RestoreBtn", Path.Combine(folder, "large.bin"));
         Assert.Equal(1, Count("MessageBox: 잘못된 파일입니다"));
+        Assert.Equal(1, Count("Invoke: OnRestoreFailure(\"\")"));
         Assert.Equal(0, Count("Camera: POST /cgi-bin/stw.cgi"));
         Assert.Equal(Visibility.Collapsed, Find<Button>(page, "BackupBtn").Visibility);
 
@@ -156,27 +157,44 @@ public class JobTests : IDisposable
     {
         File.WriteAllBytes(Path.Combine(folder, "restore.bin"), new byte[] { 1, 2, 3 });
         camera.Restarting = true;
+        camera.OnvifSettings.Remove("version"); // onvifconf answers four lines
+        camera.OnvifSettings.Remove("timeout");
         Click(Load(), "RestoreBtn", Path.Combine(folder, "restore.bin"));
         WaitFor("Invoke: OnRestoreFailure(\"\")", seconds: 30);
         Assert.Equal(3, Count("Camera: POST /cgi-bin/stw.cgi"));
         Assert.Equal(1, Count(SendRequestError));
         Assert.Equal(1, Count("Camera: GET /cgi-bin/onvifconf?auth=1"));
-        Assert.Equal("0", camera.Auth);
+        Assert.Equal("0", camera.OnvifSettings["auth"]);
+        Assert.Equal(0, Count("Eval: "));
 
-        // The camera going away ends the three requests still waiting on the send-request error.
+        // A camera without onvifconf: the failed fallback reports the failure too.
+        camera.OnvifSettings.Clear();
+        Click(Load(), "RestoreBtn", Path.Combine(folder, "restore.bin"));
+        WaitFor("Invoke: OnRestoreFailure(\"\")", 2, seconds: 30);
+        Assert.Equal(6, Count("Camera: POST /cgi-bin/stw.cgi"));
+        Assert.Equal(2, Count(SendRequestError));
+
+        // The camera going away ends the six requests still waiting, each as a failed restore.
         camera.Dispose();
-        WaitFor("Invoke: OnClickBackup()", 3);
+        WaitFor("Invoke: OnRestoreFailure(\"\")", 8);
+        Assert.Equal(0, Count("Invoke: OnClickBackup()"));
     }
 
     [Fact]
-    public void ARestoreWithNothingListeningReportsItsErrorToThePage()
+    public void ARestoreWithNothingListeningFailsOnceAndIsNotResent()
     {
         camera.Dispose();
         File.WriteAllBytes(Path.Combine(folder, "restore.bin"), new byte[] { 1, 2, 3 });
         MainPage page = Load();
         Click(page, "RestoreBtn", Path.Combine(folder, "restore.bin"));
-        WaitFor("Eval: throw new Error(\"Unhandled Error in Silverlight 2 Application ", seconds: 30);
-        Assert.Equal(3, Count(SendRequestError));
+        WaitFor("Invoke: OnRestoreFailure(\"\")");
+        Thread.Sleep(6000); // past the monitor's first resend
+        Assert.Equal(1, Count(SendRequestError));
+        Assert.Equal(0, Count("Invoke: OnClickBackup()"));
+
+        // An exception on the UI thread, here a chosen file that is gone, goes to the page.
+        Click(page, "RestoreBtn", Path.Combine(folder, "gone.bin"));
+        WaitFor("Eval: throw new Error(\"Unhandled Error in Silverlight 2 Application ");
         page.Dispatcher.Invoke(() => { }); // the UI thread goes on
     }
 }
