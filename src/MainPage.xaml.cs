@@ -223,7 +223,8 @@ namespace ConfigBackupRestore
             {
                 Thread.Sleep(5000);
 
-                // _isReqOK is set only by the response callback, once a restore is answered or fails.
+                // _isReqOK is set only by the response callback: when a restore is answered, or when
+                // any request fails.
                 if (_isReqOK)
                     return;
                 else
