@@ -106,15 +106,15 @@ namespace ConfigBackupRestore
                 infoTxt.Visibility = Visibility.Visible;
                 infoTxt.Text = Strings.MSG_TIMEWAIT;
 
-                HtmlElement window = HtmlPage.Document.GetElementById("ConfigBackupRestore");
-                window.SetStyleAttribute("width", (1280).ToString() + "px");
-                window.SetStyleAttribute("height", (1024).ToString() + "px");
+                HtmlElement element = HtmlPage.Document.GetElementById("ConfigBackupRestore");
+                element.SetStyleAttribute("width", (1280).ToString() + "px");
+                element.SetStyleAttribute("height", (1024).ToString() + "px");
 
-                window = HtmlPage.Document.GetElementById("ConfigBackupRestoreLayer");
-                window.SetStyleAttribute("width", (1280).ToString() + "px");
-                window.SetStyleAttribute("height", (1024).ToString() + "px");
-                window.SetStyleAttribute("left", (-230).ToString() + "px");
-                window.SetStyleAttribute("top", (-140).ToString() + "px");
+                element = HtmlPage.Document.GetElementById("ConfigBackupRestoreLayer");
+                element.SetStyleAttribute("width", (1280).ToString() + "px");
+                element.SetStyleAttribute("height", (1024).ToString() + "px");
+                element.SetStyleAttribute("left", (-230).ToString() + "px");
+                element.SetStyleAttribute("top", (-140).ToString() + "px");
 
                 HtmlPage.Window.Invoke("SetBackup");
 
@@ -158,15 +158,15 @@ namespace ConfigBackupRestore
                 infoTxt.Visibility = Visibility.Visible;
                 infoTxt.Text = Strings.MSG_RESTART;
 
-                HtmlElement window = HtmlPage.Document.GetElementById("ConfigBackupRestore");
-                window.SetStyleAttribute("width", (1280).ToString() + "px");
-                window.SetStyleAttribute("height", (1024).ToString() + "px");
+                HtmlElement element = HtmlPage.Document.GetElementById("ConfigBackupRestore");
+                element.SetStyleAttribute("width", (1280).ToString() + "px");
+                element.SetStyleAttribute("height", (1024).ToString() + "px");
 
-                window = HtmlPage.Document.GetElementById("ConfigBackupRestoreLayer");
-                window.SetStyleAttribute("width", (1280).ToString() + "px");
-                window.SetStyleAttribute("height", (1024).ToString() + "px");
-                window.SetStyleAttribute("left", (-230).ToString() + "px");
-                window.SetStyleAttribute("top", (-140).ToString() + "px");
+                element = HtmlPage.Document.GetElementById("ConfigBackupRestoreLayer");
+                element.SetStyleAttribute("width", (1280).ToString() + "px");
+                element.SetStyleAttribute("height", (1024).ToString() + "px");
+                element.SetStyleAttribute("left", (-230).ToString() + "px");
+                element.SetStyleAttribute("top", (-140).ToString() + "px");
 
                 this.Width = 1280;
                 this.Height = 1024;
@@ -176,12 +176,12 @@ namespace ConfigBackupRestore
                 _fs_restore = open_dialog.File.OpenRead();
                 // The whole file is read with a single Read call into a buffer sized from the file
                 // length, and the file is closed.
-                byte[] fs_byets = new byte[open_dialog.File.Length];
+                byte[] fs_bytes = new byte[open_dialog.File.Length];
 
-                _fs_restore.Read(fs_byets, 0, fs_byets.Length);
+                _fs_restore.Read(fs_bytes, 0, fs_bytes.Length);
                 _fs_restore.Close();
 
-                _restore_data = Convert.ToBase64String(fs_byets);
+                _restore_data = Convert.ToBase64String(fs_bytes);
 
                 // Base64 grows data by 4/3, so the 50000-character limit allows roughly 37500
                 // bytes of file; larger files are refused before any request, and the page is told
@@ -261,11 +261,11 @@ namespace ConfigBackupRestore
                         {
                             // The second character after the colon is read, which assumes a single
                             // separator character follows "auth:".
-                            char aa = splitedString[1][1];
-                            System.Diagnostics.Debug.WriteLine("aa" + aa);
+                            char authValue = splitedString[1][1];
+                            System.Diagnostics.Debug.WriteLine("aa" + authValue);
                             // Both branches toggle auth away from its current value and then back,
                             // one second apart, before reporting failure.
-                            if (aa == '0')
+                            if (authValue == '0')
                             {
                                 WebClient CGI_client2 = new WebClient();
                                 CGI_client2.DownloadStringAsync(new Uri(_host + "/cgi-bin/onvifconf?auth=1"));
@@ -368,15 +368,15 @@ namespace ConfigBackupRestore
 
                 res_stream.Read(recvByte, 0, (int)response.ContentLength);
 
-                int ii = 0;
+                int leadingZeros = 0;
                 // Leading zero bytes are skipped before saving; a reply of only zeros is left empty.
-                while (ii < recvByte.Length && recvByte[ii] == 0)
-                    ii++;
+                while (leadingZeros < recvByte.Length && recvByte[leadingZeros] == 0)
+                    leadingZeros++;
 
-                byte[] tmpRecv = new byte[recvByte.Length - ii];
+                byte[] tmpRecv = new byte[recvByte.Length - leadingZeros];
                 for (int i = 0; i < tmpRecv.Length; i++)
                 {
-                    tmpRecv[i] = recvByte[ii + i];
+                    tmpRecv[i] = recvByte[leadingZeros + i];
                 }
                 recvByte = tmpRecv;
 
