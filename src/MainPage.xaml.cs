@@ -134,7 +134,7 @@ namespace ConfigBackupRestore
                 // Read in the response callback gets all of it.
                 req.AllowReadStreamBuffering = true;
                 Debug.WriteLine("after  Request 4 ");
-                IAsyncResult asyncResult = req.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), req);
+                req.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), req);
                 Debug.WriteLine("after  Request 5 ");
             }
         }
@@ -209,7 +209,7 @@ namespace ConfigBackupRestore
             HttpWebRequest req = WebRequest.Create(new Uri(_host + "/cgi-bin/stw.cgi")) as HttpWebRequest;
             req.ContentType = "application/x-www-form-urlencoded; charset=utf-8";
             req.Method = "POST";
-            IAsyncResult asyncResult = req.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), req);
+            req.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), req);
         }
 
         /// <summary>
@@ -255,14 +255,14 @@ namespace ConfigBackupRestore
                     String[] strList = e1.Result.Split('\n');
                     for (int i = 0; i < 6 && i < strList.Length; i++)
                     {
-                        System.Diagnostics.Debug.WriteLine(strList[i].ToString());
+                        Debug.WriteLine(strList[i]);
                         String[] splitedString = strList[i].Split(':');
                         if (splitedString[0] == "auth")
                         {
                             // The second character after the colon is read, which assumes a single
                             // separator character follows "auth:".
                             char authValue = splitedString[1][1];
-                            System.Diagnostics.Debug.WriteLine("aa" + authValue);
+                            Debug.WriteLine("aa" + authValue);
                             // Both branches toggle auth away from its current value and then back,
                             // one second apart, before reporting failure.
                             if (authValue == '0')
